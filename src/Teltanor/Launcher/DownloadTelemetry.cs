@@ -119,6 +119,20 @@ namespace Teltanor.Launcher {
         }
     }
 
+    public sealed class DownloadSnapshot {
+        public long bytesCompleted;
+        public long bytesTotal;
+        public long receivedBytes;
+        public int activeFiles;
+        public int completedFiles;
+        public int totalFiles;
+        public int retries;
+        public double bytesPerSecond;
+        public double remainingSeconds;
+        public bool finished;
+        public bool remote;
+    }
+
     static class DownloadDisplay {
         /// <summary>
         /// Binary units with 1 GiB = 1073741824 and 1 MiB = 1048576. Example: 1610612736 shows as

@@ -151,6 +151,48 @@ namespace Teltanor.Launcher
             }
         }
     }
+    public sealed class ChannelCacheRecord
+    {
+        public string location, certificateSha256, latestSha256, manifestPath;
+    }
+    public static class ChannelManifestCache
+    {
+        static string Folder(string root) { return ContentProtocol.Combine(root, ".teltanor/channel-cache"); }
+        static string RecordPath(string root) { return ContentProtocol.Combine(root, ".teltanor/channel-cache.json"); }
+        public static void Save(string root, string location, string pin, string latestEnvelope, string manifestEnvelope, string manifestUrl)
+        {
+            string folder = Folder(root);
+            string manifestPath = "manifest.json";
+            Uri absolute;
+            // A relative manifest address is kept at the same place beside the cached latest.json,
+            // so an engine that reads the cached copy offline resolves it there.
+            if (!String.IsNullOrWhiteSpace(manifestUrl) && !Uri.TryCreate(manifestUrl, UriKind.Absolute, out absolute))
+            {
+                try { ContentProtocol.Combine(folder, manifestUrl); manifestPath = manifestUrl; }
+                catch (InvalidDataException) { }
+            }
+            // The manifest and latest.json are written before the record that makes them valid.
+            JsonFiles.WriteTextAtomic(ContentProtocol.Combine(folder, manifestPath), manifestEnvelope);
+            JsonFiles.WriteTextAtomic(Path.Combine(folder, "latest.json"), latestEnvelope);
+            JsonFiles.WriteAtomic(RecordPath(root), new ChannelCacheRecord { location = location, certificateSha256 = pin, latestSha256 = ContentProtocol.Sha256Bytes(Encoding.UTF8.GetBytes(latestEnvelope)), manifestPath = manifestPath });
+        }
+        public static string Read(string root, string location, string pin, string latestEnvelope)
+        {
+            try
+            {
+                string record = RecordPath(root);
+                if (!File.Exists(record)) return null;
+                ChannelCacheRecord saved = JsonFiles.Read<ChannelCacheRecord>(record);
+                // The cached manifest serves only the same channel, pin and signed latest document.
+                if (saved.location != location || saved.certificateSha256 != pin || saved.latestSha256 != ContentProtocol.Sha256Bytes(Encoding.UTF8.GetBytes(latestEnvelope))) return null;
+                string manifest = ContentProtocol.Combine(Folder(root), saved.manifestPath);
+                return File.Exists(manifest) ? File.ReadAllText(manifest, Encoding.UTF8) : null;
+            }
+            catch (InvalidDataException) { return null; }
+            catch (IOException) { return null; }
+            catch (ArgumentException) { return null; }
+        }
+    }
     static class LauncherDiagnostics
     {
         internal static void Error(string context, Exception error)
