@@ -1,0 +1,146 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Teltanor.Launcher;
+using Teltanor.Patching;
+using Xunit;
+
+namespace TeltanorLauncher.Tests {
+    /// <summary>
+    /// One test a job, through the exe as its user runs it.
+    /// </summary>
+    public class HeadlessTests {
+        static Dictionary<string, object> Data(Dictionary<string, object> result) { return Sandbox.Data(result); }
+
+        [Fact]
+        public void UpdateInstallsTheFirstRelease() {
+            using (var box = new Sandbox()) {
+                box.Publisher.Publish(box.GameDir, 1, "1.0");
+                var result = Data(box.Headless("update"));
+                Assert.Equal("release-1", result["releaseId"]);
+                Assert.Equal(2, result["downloadedFiles"]);
+                Assert.Equal("client 1", File.ReadAllText(box.Installed("TeltanorOnline.exe")));
+                var state = Data(box.Headless("state"));
+                Assert.Equal("1.0", ((Dictionary<string, object>)state["installed"])["version"]);
+            }
+        }
+
+        [Fact]
+        public void SecondReleaseUpdatesRemovesAndReusesMovedContent() {
+            using (var box = new Sandbox()) {
+                box.Game("Content/maps/r1/world.bin", "world data");
+                box.Game("TeltanorOnline_Data/old.dat", "old");
+                box.Publisher.Publish(box.GameDir, 1, "1.0");
+                box.Headless("update");
+                Directory.Delete(Path.Combine(box.GameDir, "Content/maps/r1"), true);
+                File.Delete(Path.Combine(box.GameDir, "TeltanorOnline_Data/old.dat"));
+                box.Game("Content/maps/r2/world.bin", "world data");
+                box.Game("TeltanorOnline.exe", "client 2");
+                box.Publisher.Publish(box.GameDir, 2, "2.0");
+                var result = Data(box.Headless("update"));
+                Assert.Equal(1, result["reusedFiles"]);
+                Assert.Equal(1, result["downloadedFiles"]);
+                Assert.Contains("TeltanorOnline_Data/old.dat", ((ArrayList)result["removedFiles"]).Cast<string>());
+                Assert.False(File.Exists(box.Installed("TeltanorOnline_Data/old.dat")));
+                Assert.Equal("world data", File.ReadAllText(box.Installed("Content/maps/r2/world.bin")));
+                Assert.Equal("client 2", File.ReadAllText(box.Installed("TeltanorOnline.exe")));
+            }
+        }
+
+        [Fact]
+        public void VerifyListsADamagedFileAndRepairRestoresIt() {
+            using (var box = new Sandbox()) {
+                box.Publisher.Publish(box.GameDir, 1, "1.0");
+                box.Headless("update");
+                File.WriteAllText(box.Installed("TeltanorOnline.exe"), "damaged");
+                var verify = Data(box.Headless("verify"));
+                Assert.Equal(new[] { "TeltanorOnline.exe" }, ((ArrayList)verify["changedFiles"]).Cast<string>());
+                Assert.Equal("damaged", File.ReadAllText(box.Installed("TeltanorOnline.exe")));
+                var repair = Data(box.Headless("repair"));
+                Assert.True((bool)repair["success"]);
+                Assert.Equal("client 1", File.ReadAllText(box.Installed("TeltanorOnline.exe")));
+            }
+        }
+
+        [Fact]
+        public void PlanAndSummaryGiveTheSizes() {
+            using (var box = new Sandbox()) {
+                box.Publisher.Publish(box.GameDir, 1, "1.0");
+                var plan = Data(box.Headless("plan"));
+                Assert.Equal(10, Convert.ToInt64(plan["plannedDownloadBytes"]));
+                Assert.Equal(2, ((ArrayList)plan["changedFiles"]).Count);
+                var summary = Data(box.Headless("summary"));
+                Assert.Equal(2 * 10 + 64L * 1024 * 1024, Convert.ToInt64(summary["requiredBytes"]));
+                Assert.Equal(ContentProtocol.Sha256Bytes(File.ReadAllBytes(Path.Combine(box.Publisher.Folder, "manifest.json"))), summary["manifestSha256"]);
+                Assert.False(File.Exists(box.Installed("TeltanorOnline.exe")));
+            }
+        }
+
+        [Fact]
+        public void StartupChecksTheReleaseAndNamesItsSource() {
+            using (var box = new Sandbox()) {
+                box.Publisher.Publish(box.GameDir, 1, "1.0");
+                var startup = Data(box.Headless("startup"));
+                Assert.Equal(false, startup["needsFolder"]);
+                Assert.Equal(box.Publisher.Latest, startup["source"]);
+                Assert.Equal("release-1", ((Dictionary<string, object>)startup["plan"])["releaseId"]);
+            }
+        }
+
+        [Fact]
+        public void AnActionOutsideTheHeadlessListIsRefused() {
+            using (var box = new Sandbox()) {
+                var result = box.Headless("launch", 2);
+                Assert.Equal(false, result["success"]);
+                Assert.Contains("Niedozwolona operacja testowa.", (string)result["error"]);
+            }
+        }
+
+        [Fact]
+        public void HistoryListsFinishedRunsNewestFirst() {
+            using (var box = new Sandbox()) {
+                box.Publisher.Publish(box.GameDir, 1, "1.0");
+                box.Headless("update");
+                box.Headless("repair");
+                var backend = new OnlineBackend(box.LauncherDir, null);
+                var history = ((List<UpdateHistoryEntry>)backend.Invoke("history", new Dictionary<string, object>()).Result);
+                Assert.Equal(new[] { "repair", "update" }, history.Select(h => h.action));
+                Assert.True(history.All(h => h.success && h.releaseId == "release-1"));
+            }
+        }
+
+        [Fact]
+        public void ARefusedSaveStoresNothing() {
+            using (var box = new Sandbox()) {
+                var backend = new OnlineBackend(box.LauncherDir, null);
+                var bad = new Dictionary<string, object> { { "Theme", "navy" }, { "OnlineUpdateUrl", "http://evil.invalid/latest.json" } };
+                Assert.Throws<AggregateException>(() => backend.Invoke("save", bad).Wait());
+                backend.Save(new Dictionary<string, object> { { "Theme", "black" } });
+                var settings = (Dictionary<string, string>)new OnlineBackend(box.LauncherDir, null).State()["settings"];
+                Assert.Equal("black", settings["Theme"]);
+                Assert.Equal("", settings["OnlineUpdateUrl"]);
+                Assert.Throws<InvalidDataException>(() => backend.Save(new Dictionary<string, object> { { "Colour", "red" } }));
+            }
+        }
+
+        [Fact]
+        public void RollbackAfterTwoUpdatesBringsTheFirstReleaseBack() {
+            using (var box = new Sandbox()) {
+                box.Publisher.Publish(box.GameDir, 1, "1.0");
+                box.Headless("update");
+                box.Game("TeltanorOnline.exe", "client 2");
+                box.Publisher.Publish(box.GameDir, 2, "2.0");
+                box.Headless("update");
+                using (var engine = new PatchEngine(box.InstallDir, box.Publisher.Latest, null, box.Publisher.Trust())) {
+                    var result = engine.RollbackAsync().Result;
+                    Assert.True(result.success, result.error);
+                    Assert.Equal("release-1", result.releaseId);
+                }
+                Assert.Equal("client 1", File.ReadAllText(box.Installed("TeltanorOnline.exe")));
+                Assert.Equal("1.0", ((Dictionary<string, object>)Data(box.Headless("state"))["installed"])["version"]);
+            }
+        }
+    }
+}
