@@ -26,15 +26,15 @@ namespace Teltanor.Launcher
     }
     public static class PrivateUpdateChannel
     {
-        public static WebRequestHandler Handler(string pin, Action mismatch)
+        public static HttpClientHandler Handler(string pin, Action mismatch)
         {
-            WebRequestHandler h = new WebRequestHandler { AllowAutoRedirect = false, UseProxy = false, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate };
+            HttpClientHandler h = new HttpClientHandler { AllowAutoRedirect = false, UseProxy = false, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate };
             if (!String.IsNullOrEmpty(pin))
             {
                 // The pin must be lowercase hex because the check below compares it to a lowercase
                 // hex string, so an uppercase pin would never match.
                 if (pin.Length != 64 || !Regex.IsMatch(pin, "\\A[0-9a-f]{64}\\z")) throw new InvalidDataException("Nieprawidłowy odcisk certyfikatu aktualizacji.");
-                h.ServerCertificateValidationCallback = delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
+                h.ServerCertificateCustomValidationCallback = delegate(HttpRequestMessage sender, X509Certificate2 certificate, X509Chain chain, SslPolicyErrors errors)
                 {
                     bool ok = false;
                     // The pin is the SHA-256 of the whole encoded certificate, so a reissued
@@ -122,7 +122,7 @@ namespace Teltanor.Launcher
             fallback.contentOrigin = uri.GetLeftPart(UriPartial.Authority);
             fallback.certificateSha256 = pin;
             bool pinMismatch = false;
-            using (WebRequestHandler handler = Handler(pin, delegate { pinMismatch = true; }))
+            using (HttpClientHandler handler = Handler(pin, delegate { pinMismatch = true; }))
             using (HttpClient client = new HttpClient(handler))
             {
                 client.Timeout = TimeSpan.FromSeconds(5);
@@ -173,7 +173,9 @@ namespace Teltanor.Launcher
             }
             // The manifest and latest.json are written before the record that makes them valid.
             JsonFiles.WriteTextAtomic(ContentProtocol.Combine(folder, manifestPath), manifestEnvelope);
-            JsonFiles.WriteTextAtomic(Path.Combine(folder, "latest.json"), latestEnvelope);
+            // Only the pinned channel's notice becomes the copy that Select prefers to the
+            // bootstrap; a notice read from the bootstrap itself would stand in for it next time.
+            if (!String.IsNullOrEmpty(pin)) JsonFiles.WriteTextAtomic(Path.Combine(folder, "latest.json"), latestEnvelope);
             JsonFiles.WriteAtomic(RecordPath(root), new ChannelCacheRecord { location = location, certificateSha256 = pin, latestSha256 = ContentProtocol.Sha256Bytes(Encoding.UTF8.GetBytes(latestEnvelope)), manifestPath = manifestPath });
         }
         public static string Read(string root, string location, string pin, string latestEnvelope)
