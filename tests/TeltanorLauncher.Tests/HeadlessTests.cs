@@ -126,6 +126,23 @@ namespace TeltanorLauncher.Tests {
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task LaunchStartsTheInstalledGame() {
+            using (var box = new Sandbox()) {
+                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(HeadlessTests).Assembly.Location), "TeltanorOnline.exe"), Path.Combine(box.GameDir, "TeltanorOnline.exe"), true);
+                File.WriteAllText(Path.Combine(box.LauncherDir, "launcher-config.json"), Publisher.Json.Serialize(new LauncherConfig { latestUrl = box.Publisher.Latest, privateUpdateUrl = "", gameArguments = "-mode test" }));
+                box.Publisher.Publish(box.GameDir, 1, "1.0");
+                box.Headless("update");
+                var backend = new OnlineBackend(box.LauncherDir, null);
+                var launched = await backend.Invoke("launch", new Dictionary<string, object>());
+                int id = (int)launched.GetType().GetProperty("processId").GetValue(launched);
+                string record = box.Installed("launched.txt");
+                for (int i = 0; i < 300 && !File.Exists(record); i++) await System.Threading.Tasks.Task.Delay(100);
+                Assert.True(id > 0);
+                Assert.Equal(new[] { "arguments: -mode test", "folder: " + box.InstallDir }, File.ReadAllLines(record));
+            }
+        }
+
+        [Fact]
         public void RollbackAfterTwoUpdatesBringsTheFirstReleaseBack() {
             using (var box = new Sandbox()) {
                 box.Publisher.Publish(box.GameDir, 1, "1.0");
