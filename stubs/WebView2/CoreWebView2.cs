@@ -99,7 +99,7 @@ window.open = function(url){ __webviewOpen(String(new URL(String(url), location.
         readonly ConcurrentDictionary<int, TaskCompletionSource<Dictionary<string, object>>> pending = new ConcurrentDictionary<int, TaskCompletionSource<Dictionary<string, object>>>();
         readonly Dictionary<string, string> hosts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         int nextId;
-        volatile bool disposed;
+        volatile bool disposed, closing;
         string documentUrl = "about:blank";
         internal event Action<byte[]> Frame;
 
@@ -152,7 +152,7 @@ window.open = function(url){ __webviewOpen(String(new URL(String(url), location.
                 await core.socket.ConnectAsync(new Uri(page), CancellationToken.None).ConfigureAwait(false);
                 var receiving = Task.Run(core.Receive);
                 browser.EnableRaisingEvents = true;
-                browser.Exited += delegate { if (!core.disposed) core.post(() => { var failed = core.ProcessFailed; if (failed != null) failed(core, new CoreWebView2ProcessFailedEventArgs()); }); };
+                browser.Exited += delegate { if (!core.closing) core.post(() => { var failed = core.ProcessFailed; if (failed != null) failed(core, new CoreWebView2ProcessFailedEventArgs()); }); };
                 await core.Send("Page.enable").ConfigureAwait(false);
                 await core.Send("Runtime.enable").ConfigureAwait(false);
                 await core.Send("Runtime.addBinding", new { name = "__webviewPost" }).ConfigureAwait(false);
@@ -336,6 +336,7 @@ window.open = function(url){ __webviewOpen(String(new URL(String(url), location.
         public void Dispose()
         {
             if (disposed) return;
+            closing = true;
             try { if (socket.State == WebSocketState.Open) Send("Browser.close").Wait(2000); } catch (Exception) { }
             disposed = true;
             try { if (!browser.WaitForExit(3000)) browser.Kill(); } catch (InvalidOperationException) { }
