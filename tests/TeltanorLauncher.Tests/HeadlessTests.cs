@@ -136,7 +136,7 @@ namespace TeltanorLauncher.Tests {
                 var launched = await backend.Invoke("launch", new Dictionary<string, object>());
                 int id = (int)launched.GetType().GetProperty("processId").GetValue(launched);
                 string record = box.Installed("launched.txt");
-                for (int i = 0; i < 300 && !File.Exists(record); i++) await System.Threading.Tasks.Task.Delay(100);
+                for (int i = 0; i < 300 && (!File.Exists(record) || File.ReadAllLines(record).Length < 2); i++) await System.Threading.Tasks.Task.Delay(100);
                 Assert.True(id > 0);
                 Assert.Equal(new[] { "arguments: -mode test", "folder: " + box.InstallDir }, File.ReadAllLines(record));
             }

@@ -133,7 +133,6 @@ namespace Teltanor.Launcher {
                 next.GameExe = exe;
             }
             if (!string.IsNullOrEmpty(next.GameFolder) && next.GameFolder != settings.GameFolder) InstallLocation.Save(next.GameFolder);
-            Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));
             JsonFiles.WriteAtomic(SettingsPath, next);
             settings = next;
         }
