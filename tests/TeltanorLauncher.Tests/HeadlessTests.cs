@@ -125,6 +125,44 @@ namespace TeltanorLauncher.Tests {
             }
         }
 
+        static int FreePort() {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Against the stand-in update server: the pinned https channel with the content mirror,
+        /// and a channel whose certificate is not the pinned one.
+        /// </summary>
+        [Fact]
+        public void UpdateGoesOverThePinnedChannelAndItsMirror() {
+            using (var box = new Sandbox()) {
+                string tests = Path.GetDirectoryName(typeof(HeadlessTests).Assembly.Location);
+                string server = Path.Combine(tests.Replace(Path.Combine("tests", "TeltanorLauncher.Tests", "bin"), Path.Combine("stubs", "ReleaseServer", "bin")).Replace("net48", "net10.0"), "ReleaseServer.dll");
+                var start = new System.Diagnostics.ProcessStartInfo("dotnet", "\"" + server + "\" --game \"" + box.GameDir + "\" --state \"" + Path.Combine(box.Root, "server") + "\" --launcher \"" + box.LauncherDir + "\" --channel --mirror --http-port " + FreePort() + " --https-port " + FreePort()) { UseShellExecute = false, RedirectStandardOutput = true };
+                var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
+                using (var process = System.Diagnostics.Process.Start(start)) {
+                    try {
+                        process.OutputDataReceived += (sender, e) => { if (e.Data != null) log.Enqueue(e.Data); };
+                        process.BeginOutputReadLine();
+                        for (int i = 0; i < 300 && !log.Any(line => line.StartsWith("release-1")); i++) System.Threading.Thread.Sleep(100);
+                        var result = Data(box.Headless("update"));
+                        Assert.Equal("release-1", result["releaseId"]);
+                        Assert.Equal("client 1", File.ReadAllText(box.Installed("TeltanorOnline.exe")));
+                        Assert.Contains(log, line => line.StartsWith("https /latest.json 200"));
+                        Assert.Equal(2, log.Count(line => line.StartsWith("http /mirror/") && line.EndsWith(" 200")));
+                        string config = Path.Combine(box.LauncherDir, "launcher-config.json");
+                        File.WriteAllText(config, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(config), "[0-9a-f]{64}", new string('0', 64)));
+                        Assert.Contains("Certyfikat kanału aktualizacji nie jest zaufany.", (string)box.Headless("plan", 2)["error"]);
+                    }
+                    finally { process.Kill(); }
+                }
+            }
+        }
+
         [Fact]
         public async System.Threading.Tasks.Task LaunchStartsTheInstalledGame() {
             using (var box = new Sandbox()) {
