@@ -34,6 +34,7 @@ namespace Teltanor.Launcher {
     /// </summary>
     public sealed class OnlineBackend {
         static readonly string[] Themes = { "forest", "navy", "black" };
+        const string ChooseFolder = "Wybierz folder instalacji gry w ustawieniach.";
         readonly string launcherDirectory;
         readonly Action<PatchProgress> report;
         readonly LauncherConfig config;
@@ -166,7 +167,7 @@ namespace Teltanor.Launcher {
                     return new { plan = run.Item1, requiredBytes = run.Item2.PlannedRequiredBytes, manifestSha256 = run.Item2.VerifiedManifestSha256 };
                 }
                 case "startup": {
-                    if (Install == null) return new { needsFolder = true, message = "Wybierz folder instalacji gry w ustawieniach." };
+                    if (Install == null) return new { needsFolder = true, message = ChooseFolder };
                     var run = await Run(true, false, null);
                     return new { needsFolder = false, plan = run.Item1, source = LastMetadataSource, warning = run.Item2.MetadataWarning };
                 }
@@ -206,7 +207,7 @@ namespace Teltanor.Launcher {
 
         string RequireInstall() {
             string install = Install;
-            if (install == null) throw new InvalidOperationException("Wybierz folder instalacji gry w ustawieniach.");
+            if (install == null) throw new InvalidOperationException(ChooseFolder);
             return install;
         }
 
