@@ -134,21 +134,30 @@ namespace TeltanorLauncher.Tests {
         }
 
         /// <summary>
+        /// Starts the stand-in update server with the pinned https channel and the content mirror,
+        /// and waits until it has published release 1.
+        /// </summary>
+        static System.Diagnostics.Process ServeOverThePinnedChannel(Sandbox box, System.Collections.Concurrent.ConcurrentQueue<string> log) {
+            string tests = Path.GetDirectoryName(typeof(HeadlessTests).Assembly.Location);
+            string server = Path.Combine(tests.Replace(Path.Combine("tests", "TeltanorLauncher.Tests", "bin"), Path.Combine("stubs", "ReleaseServer", "bin")).Replace("net48", "net10.0"), "ReleaseServer.dll");
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet", "\"" + server + "\" --game \"" + box.GameDir + "\" --state \"" + Path.Combine(box.Root, "server") + "\" --launcher \"" + box.LauncherDir + "\" --channel --mirror --http-port " + FreePort() + " --https-port " + FreePort()) { UseShellExecute = false, RedirectStandardOutput = true };
+            var process = System.Diagnostics.Process.Start(start);
+            process.OutputDataReceived += (sender, e) => { if (e.Data != null) log.Enqueue(e.Data); };
+            process.BeginOutputReadLine();
+            for (int i = 0; i < 300 && !log.Any(line => line.StartsWith("release-1")); i++) System.Threading.Thread.Sleep(100);
+            return process;
+        }
+
+        /// <summary>
         /// Against the stand-in update server: the pinned https channel with the content mirror,
         /// and a channel whose certificate is not the pinned one.
         /// </summary>
         [Fact]
         public void UpdateGoesOverThePinnedChannelAndItsMirror() {
             using (var box = new Sandbox()) {
-                string tests = Path.GetDirectoryName(typeof(HeadlessTests).Assembly.Location);
-                string server = Path.Combine(tests.Replace(Path.Combine("tests", "TeltanorLauncher.Tests", "bin"), Path.Combine("stubs", "ReleaseServer", "bin")).Replace("net48", "net10.0"), "ReleaseServer.dll");
-                var start = new System.Diagnostics.ProcessStartInfo("dotnet", "\"" + server + "\" --game \"" + box.GameDir + "\" --state \"" + Path.Combine(box.Root, "server") + "\" --launcher \"" + box.LauncherDir + "\" --channel --mirror --http-port " + FreePort() + " --https-port " + FreePort()) { UseShellExecute = false, RedirectStandardOutput = true };
                 var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
-                using (var process = System.Diagnostics.Process.Start(start)) {
+                using (var process = ServeOverThePinnedChannel(box, log)) {
                     try {
-                        process.OutputDataReceived += (sender, e) => { if (e.Data != null) log.Enqueue(e.Data); };
-                        process.BeginOutputReadLine();
-                        for (int i = 0; i < 300 && !log.Any(line => line.StartsWith("release-1")); i++) System.Threading.Thread.Sleep(100);
                         var result = Data(box.Headless("update"));
                         Assert.Equal("release-1", result["releaseId"]);
                         Assert.Equal("client 1", File.ReadAllText(box.Installed("TeltanorOnline.exe")));
@@ -160,6 +169,20 @@ namespace TeltanorLauncher.Tests {
                     }
                     finally { process.Kill(); }
                 }
+            }
+        }
+
+        [Fact]
+        public void StartupUsesTheSignedCopyWhenTheChannelIsDown() {
+            using (var box = new Sandbox()) {
+                using (var process = ServeOverThePinnedChannel(box, new System.Collections.Concurrent.ConcurrentQueue<string>())) {
+                    try { box.Headless("update"); }
+                    finally { process.Kill(); process.WaitForExit(); }
+                }
+                var startup = Data(box.Headless("startup"));
+                Assert.Equal("Korzystanie z podpisanej kopii informacji o wydaniu.", startup["warning"]);
+                Assert.Equal(Path.Combine(box.Installed(".teltanor/channel-cache"), "latest.json"), startup["source"]);
+                Assert.Equal(true, ((Dictionary<string, object>)startup["plan"])["upToDate"]);
             }
         }
 

@@ -58,6 +58,9 @@ namespace Teltanor.Launcher
                 if (current is AuthenticationException) return false;
             for (Exception current = error; current != null; current = current.InnerException)
             {
+                // HttpClientHandler (Mono's managed handler) reports a refused or unreachable
+                // host as a SocketException, with no WebException in the chain.
+                if (current is System.Net.Sockets.SocketException) return true;
                 WebException web = current as WebException;
                 if (web != null) switch (web.Status)
                 {
