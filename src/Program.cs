@@ -130,11 +130,13 @@ sealed class LauncherForm : ThemedWindow
         InitialContentLogicalSize = new Size(1440, 960);
         MinimumLogicalSize = new Size(900, 640);
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
-        // The lock file is opened with FileShare.None and held until FormClosing disposes it. A
-        // second launcher in the same folder therefore throws here, and Main logs that, shows it
+        // The lock file is opened with FileShare.None, its first byte is locked (Mono enforces
+        // FileShare.None only inside one process), and it is held until FormClosing disposes it.
+        // A second launcher in the same folder therefore throws here, and Main logs that, shows it
         // and exits with code 2.
         instance = new FileStream(Path.Combine(root, ".mmo-instance.lock"),
             FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        instance.Lock(0, 1);
         int qaIndex = Array.IndexOf(args, "--qa-dir");
         if (qaIndex >= 0 && qaIndex + 1 < args.Length)
         {

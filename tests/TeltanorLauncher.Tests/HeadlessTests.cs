@@ -90,6 +90,21 @@ namespace TeltanorLauncher.Tests {
         }
 
         [Fact]
+        public void AnUpdateLockHeldByAnotherProcessRefusesThePlan() {
+            using (var box = new Sandbox()) {
+                box.Publisher.Publish(box.GameDir, 1, "1.0");
+                Directory.CreateDirectory(box.Installed(".teltanor"));
+                using (var held = new FileStream(box.Installed(".teltanor/update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
+                    held.Lock(0, 1);
+                    var refused = box.Headless("plan", 2);
+                    Assert.Equal(false, refused["success"]);
+                    Assert.Contains("Gra lub inna aktualizacja jest uruchomiona. Zamknij ją i spróbuj ponownie.", (string)refused["error"]);
+                }
+                Assert.Equal(true, box.Headless("plan")["success"]);
+            }
+        }
+
+        [Fact]
         public void AnActionOutsideTheHeadlessListIsRefused() {
             using (var box = new Sandbox()) {
                 var result = box.Headless("launch", 2);

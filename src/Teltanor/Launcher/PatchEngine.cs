@@ -214,13 +214,14 @@ namespace Teltanor.Launcher {
         ReleaseManifest ParseManifest(string envelope) { var manifest = JsonFiles.Parse<ReleaseManifest>(ContentProtocol.Verify(JsonFiles.Parse<SignedDocument>(envelope), trust)); ContentProtocol.Validate(manifest, trust); return manifest; }
         ReleaseManifest Installed() { return File.Exists(InstalledPath) ? ParseManifest(File.ReadAllText(InstalledPath, Encoding.UTF8)) : null; }
 
-        FileStream Lock(string name) { var path = Internal(".teltanor/" + name); Directory.CreateDirectory(Path.GetDirectoryName(path)); try { return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); } catch (IOException) { throw new IOException("Gra lub inna aktualizacja jest uruchomiona. Zamknij ją i spróbuj ponownie."); } }
+        FileStream Lock(string name) { var path = Internal(".teltanor/" + name); Directory.CreateDirectory(Path.GetDirectoryName(path)); try { var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); try { stream.Lock(0, 1); } catch { stream.Dispose(); throw; } return stream; } catch (IOException) { throw new IOException("Gra lub inna aktualizacja jest uruchomiona. Zamknij ją i spróbuj ponownie."); } }
 
         public async Task<PatchResult> UpdateAsync(bool repair) {
             var result = new PatchResult { repair = repair };
             try {
                 // The two locks are always taken in this order, here and in RollbackAsync.
-                // FileShare.None makes a second holder fail at once with the message in Lock.
+                // FileShare.None and the lock on the first byte (which other processes see under
+                // Mono) make a second holder fail at once with the message in Lock.
                 using (Lock("update.lock")) using (Lock("client.lock")) {
                     JsonFiles.WriteAtomic(Internal(".teltanor/install-location.json"), new LauncherInstallPreference { installDirectory = root });
                     if (File.Exists(JournalPath)) Report("Odzyskiwanie przerwanej aktualizacji", "", 0, 1, 0L, 0L);
