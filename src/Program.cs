@@ -256,6 +256,12 @@ sealed class LauncherForm : ThemedWindow
     void OpenLink(string value)
     {
         Uri uri = ValidateExternalLink(value);
+        // Mono's shell start does not run xdg-open on Unix, so there the URL goes to xdg-open.
+        if (qa == null && Environment.OSVersion.Platform == PlatformID.Unix)
+        {
+            Process.Start(new ProcessStartInfo("xdg-open", uri.AbsoluteUri) { UseShellExecute = false });
+            return;
+        }
         // In UI test mode links are validated but never opened.
         if (qa == null) Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
     }
