@@ -65,7 +65,7 @@ foreach(var f in receipt.files){if(f==null||f.path==null||!f.path.StartsWith("Co
 // bad entry.
 ContentProtocol.Relative(f.path);loaded.Add(f.path,f);}
 foreach(var p in loaded)entries.Add(p.Key,p.Value);
-}catch(System.Exception ex)when(ex is System.IO.IOException||ex is System.UnauthorizedAccessException||ex is System.Security.Cryptography.CryptographicException||ex is System.ArgumentException||ex is System.ComponentModel.Win32Exception){entries.Clear();}
+}catch(System.Exception ex)when(ex is System.IO.IOException||ex is System.IO.InvalidDataException||ex is System.UnauthorizedAccessException||ex is System.Security.Cryptography.CryptographicException||ex is System.ArgumentException||ex is System.ComponentModel.Win32Exception){entries.Clear();}
 }
 public string Verify(ReleaseFile file)
 {
