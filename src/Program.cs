@@ -146,8 +146,8 @@ sealed class LauncherForm : ThemedWindow
         }
         web.Dock = DockStyle.Fill;
         Content.Controls.Add(web);
-        timer.Tick += (a, c) => { if (ready) Post(new { type = "progress", busy = busy, data = ProgressData() }); };
-        Shown += async (a, c) => await Initialize();
+        timer.Tick += (sender, e) => { if (ready) Post(new { type = "progress", busy = busy, data = ProgressData() }); };
+        Shown += async (sender, e) => await Initialize();
         FormClosing += (sender, e) =>
         {
             // Closing is refused while an operation runs. In test mode it is refused silently,
@@ -210,7 +210,7 @@ sealed class LauncherForm : ThemedWindow
                 e.State = CoreWebView2PermissionState.Deny;
             core.DownloadStarting += (sender, e) => e.Cancel = true;
             core.WebMessageReceived += OnMessage;
-            core.ProcessFailed += (a, c) => Log(new IOException("Zatrzymano interfejs WebView2."));
+            core.ProcessFailed += (sender, e) => Log(new IOException("Zatrzymano interfejs WebView2."));
             core.Navigate("https://launcher.teltanor.local/index.html");
             timer.Start();
             if (qa != null) await RunQA();
