@@ -88,7 +88,7 @@ internal class ThemedWindow : Form {
   }
   base.WndProc(ref m);
  }
- internal object ChromeState{get{return new {theme=ChromeTheme,background=ColorTranslator.ToHtml(caption.BackColor),text=ColorTranslator.ToHtml(title.ForeColor),border=ColorTranslator.ToHtml(edge),dpi=currentDpi,scale=currentDpi/96.0,windowStyle=GetWindowLong(Handle,-16).ToString("X8"),nativeCaption=(GetWindowLong(Handle,-16)&0x00C00000)!=0,nativeThickFrame=(GetWindowLong(Handle,-16)&0x00040000)!=0,windowBounds=Bounds,workingArea=Screen.FromHandle(Handle).WorkingArea,clientScreenOrigin=PointToScreen(Point.Empty),captionHeight=caption.Height,contentTop=Content.Top,contentHeight=Content.Height,clientHeight=ClientSize.Height};}}
+ internal object ChromeState{get{return new {theme=ChromeTheme,background=ColorTranslator.ToHtml(caption.BackColor),text=ColorTranslator.ToHtml(title.ForeColor),border=ColorTranslator.ToHtml(edge),dpi=currentDpi,scale=currentDpi/96.0,windowStyle=GetWindowLong(Handle,-16).ToString("X8"),nativeCaption=(GetWindowLong(Handle,-16)&WS_CAPTION)!=0,nativeThickFrame=(GetWindowLong(Handle,-16)&WS_THICKFRAME)!=0,windowBounds=Bounds,workingArea=Screen.FromHandle(Handle).WorkingArea,clientScreenOrigin=PointToScreen(Point.Empty),captionHeight=caption.Height,contentTop=Content.Top,contentHeight=Content.Height,clientHeight=ClientSize.Height};}}
  /// <summary>
  /// Throws if a system frame style is set, the client area differs from the window, the caption
  /// overlaps content or content overflows the client area, or the window leaves the working area.
