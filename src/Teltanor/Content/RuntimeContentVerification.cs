@@ -53,9 +53,9 @@ if(System.Environment.OSVersion.Platform!=System.PlatformID.Win32NT)return;
 try{if(!File.Exists(receiptPath)||new FileInfo(receiptPath).Length>16777216)return;
 // Passing false unprotects the stored bytes; a receipt of another user or another root fails here
 // and is caught below.
-var protectedBytes=Protect(File.ReadAllBytes(receiptPath),false);
-if(protectedBytes.Length>16777216)return;
-var receipt=Deserialize(protectedBytes);
+var unprotectedBytes=Protect(File.ReadAllBytes(receiptPath),false);
+if(unprotectedBytes.Length>16777216)return;
+var receipt=Deserialize(unprotectedBytes);
 if(receipt==null||receipt.version!=1||receipt.files==null||receipt.files.Count>20000)return;
 var loaded=new Dictionary<string,Entry>(System.StringComparer.OrdinalIgnoreCase);
 // Entries are staged in a separate dictionary, and any bad or duplicate path throws, so one flaw
@@ -195,20 +195,20 @@ leases.Clear();entries.Clear();
 byte[]Protect(byte[]raw,bool encrypt)
 {
 var input=new Blob{length=raw.Length,bytes=Marshal.AllocHGlobal(raw.Length)};
-var random=new Blob{length=entropy.Length,bytes=Marshal.AllocHGlobal(entropy.Length)};
+var optionalEntropy=new Blob{length=entropy.Length,bytes=Marshal.AllocHGlobal(entropy.Length)};
 var output=new Blob();
 try
 {
 Marshal.Copy(raw,0,input.bytes,raw.Length);
-Marshal.Copy(entropy,0,random.bytes,entropy.Length);
+Marshal.Copy(entropy,0,optionalEntropy.bytes,entropy.Length);
 // Without a machine flag DPAPI ties the data to the current Windows user; the UI-forbidden flag
 // makes it fail rather than prompt.
-bool ok=encrypt?CryptProtectData(ref input,"Teltanor verified local content",ref random,System.IntPtr.Zero,System.IntPtr.Zero,CryptProtectUiForbidden,out output):CryptUnprotectData(ref input,System.IntPtr.Zero,ref random,System.IntPtr.Zero,System.IntPtr.Zero,CryptProtectUiForbidden,out output);
+bool ok=encrypt?CryptProtectData(ref input,"Teltanor verified local content",ref optionalEntropy,System.IntPtr.Zero,System.IntPtr.Zero,CryptProtectUiForbidden,out output):CryptUnprotectData(ref input,System.IntPtr.Zero,ref optionalEntropy,System.IntPtr.Zero,System.IntPtr.Zero,CryptProtectUiForbidden,out output);
 if(!ok)throw new System.Security.Cryptography.CryptographicException("DPAPI receipt authentication failed.");
 if(output.length<1||output.length>16777216)throw new System.Security.Cryptography.CryptographicException("Invalid receipt size.");
 var result=new byte[output.length];Marshal.Copy(output.bytes,result,0,result.Length);return result;
 }
-finally{Marshal.FreeHGlobal(input.bytes);Marshal.FreeHGlobal(random.bytes);if(output.bytes!=System.IntPtr.Zero)LocalFree(output.bytes);}
+finally{Marshal.FreeHGlobal(input.bytes);Marshal.FreeHGlobal(optionalEntropy.bytes);if(output.bytes!=System.IntPtr.Zero)LocalFree(output.bytes);}
 }
 struct Blob{public int length;public System.IntPtr bytes;}
 sealed class Lease:System.IDisposable
