@@ -531,7 +531,7 @@ namespace Teltanor.Launcher {
             const int maxAttempts = 10;
             for (int attempt = 1; ; attempt++) {
                 try { await DownloadOnce(location, part, entry, report, received, cancel, transport, mirror).ConfigureAwait(false); return; }
-                catch (Exception ex) when (!mirror && attempt < maxAttempts && !cancel.IsCancellationRequested && (ex is DownloadReadException || ex is DownloadBusyException || (ex is IOException && !(ex is DownloadProtocolException)) || ((ex as TaskCanceledException) != null && !cancel.IsCancellationRequested))) {
+                catch (Exception ex) when (!mirror && attempt < maxAttempts && !cancel.IsCancellationRequested && (ex is DownloadReadException || ex is DownloadBusyException || (ex is IOException && !(ex is DownloadProtocolException)) || (ex is TaskCanceledException && !cancel.IsCancellationRequested))) {
                     downloadTelemetry.Retry(); var busy = ex as DownloadBusyException; int delay = busy != null ? busy.seconds : Math.Min(45, (int)Math.Pow(2, Math.Min(attempt - 1, 5))); ReportDownload("Ponawianie pobierania", entry.relativePath, true); await Task.Delay(TimeSpan.FromSeconds(delay), cancel).ConfigureAwait(false); cancel.ThrowIfCancellationRequested();
                 }
             }
