@@ -91,10 +91,9 @@ namespace Teltanor.Launcher
                 // copy; other failures throw below.
                 if (response.StatusCode == HttpStatusCode.NotFound || (int)response.StatusCode >= 500) return null;
                 response.EnsureSuccessStatusCode();
-                Stream raw = await response.Content.ReadAsStreamAsync();
                 // Disposing the stream when the deadline fires stops a stalled read even if the
                 // stream ignores the token.
-                using (Stream input = raw)
+                using (Stream input = await response.Content.ReadAsStreamAsync())
                 using (deadline.Token.Register(delegate { input.Dispose(); }))
                 using (MemoryStream memory = new MemoryStream())
                 {
